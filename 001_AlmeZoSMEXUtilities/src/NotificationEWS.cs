@@ -457,6 +457,7 @@ namespace AlmeZo.SMEX.Utilities
                     //4 Create MIME content to be sent
                     utilDebug.LogMsg("strModifiedHtml=" + strModifiedHtml, "NotificationEWS.cs");
                     m_message.Body = new MessageBody(BodyType.HTML, strModifiedHtml);
+                    m_bAlreadySetBody = true;
                     
                     bResult = true;
                 }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.InteropServices; // for Guid attribute
 using System.Management.Automation; // for Windows PowerShell managed API
 using Microsoft.Exchange.WebServices.Data; //for EWS API
-using AlmeZo.SMEX.ConfigHook;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Runtime.Serialization.Json;
