@@ -100,6 +100,22 @@ namespace AlmeZoSMEX.Tests
         }
 
         [Fact]
+        public void GetEWSPosition_FallsBackToTheLastGoodUrlWhileItAnswers()
+        {
+            NotificationEWS notification = Compose();
+            notification.PutBody("body");
+            SendByRegistryUrl(notification);
+            TestEnvironment.Settings();
+            bool bHiddenKeySet = false;
+            string strPosition = "";
+            Assert.True(notification.GetEWSPosition(false, ref bHiddenKeySet, ref strPosition));
+            Assert.Equal(m_server.Url, strPosition);
+            m_server.Dispose();
+            strPosition = "";
+            Assert.False(notification.GetEWSPosition(false, ref bHiddenKeySet, ref strPosition));
+        }
+
+        [Fact]
         public void Send_TriesAnotherUrlAfterOneFails()
         {
             Environment.SetEnvironmentVariable("EXCHANGE_STANDIN_EWS_URLS",

@@ -15,11 +15,14 @@ namespace AlmeZoSMEX.Tests
     /// </summary>
     static class TestEnvironment
     {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "almezo-tests-" + Guid.NewGuid().ToString("N"));
+        // Shared by every AppDomain of the test process, as the environment is.
+        public static readonly string Root = Environment.GetEnvironmentVariable("ALMEZO_TESTS_ROOT")
+            ?? Path.Combine(Path.GetTempPath(), "almezo-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly string HomeDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
 
         static TestEnvironment()
         {
+            Environment.SetEnvironmentVariable("ALMEZO_TESTS_ROOT", Root);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Root, "eventlog"));
             // An Exchange 2013 server: the transport agent checks this once a process.

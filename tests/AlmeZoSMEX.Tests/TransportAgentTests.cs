@@ -102,7 +102,6 @@ namespace AlmeZoSMEX.Tests
 
         static void NullAgentPassesMail()
         {
-            Scanning("MaxMIMEStreamSize", 1, "OverSizeMailAction", 1);
             Assert.Equal(new[] { "passed" }, Receive(true, Plain));
             GC.Collect();
             GC.WaitForPendingFinalizers();
