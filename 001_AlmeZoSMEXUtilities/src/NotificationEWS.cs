@@ -52,6 +52,7 @@ namespace AlmeZo.SMEX.Utilities
                         RegistryKey cvKey = Registry.LocalMachine.OpenSubKey(smexRegCV);
                         //SMEX_Path is stored under Registry
                         string homeDir = cvKey.GetValue(smexRegHomeDir).ToString();
+                        cvKey.Close();
                         string strPowershellPath = homeDir;
                         if (m_bSupportTLS12)
                             strPowershellPath += "PSScript\\GetEWSInternalURL4TLS12.ps1";
@@ -657,13 +658,16 @@ namespace AlmeZo.SMEX.Utilities
                         utilDebug.LogOpFail(e.StackTrace, "NotificationEWS.cs");
                         strFailedEWSPosition = strEWSPosition;
                         int iURLNums = arrayEWSURLInfo.Length;
-                        for (int i = 0; i < iURLNums; ++i)
+                        lock (m_LockObject)
                         {
-                            if (true == arrayEWSURLInfo[i].m_bValid && arrayEWSURLInfo[i].m_strEWSURL == strEWSPosition)
+                            for (int i = 0; i < iURLNums; ++i)
                             {
-                                arrayEWSURLInfo[i].m_bValid = false;
-                                utilDebug.LogMsg("Failed to use this EWS URL to send mail, set it to invalid. " + strEWSPosition, "NotificationEWS.cs");
-                                break;
+                                if (true == arrayEWSURLInfo[i].m_bValid && arrayEWSURLInfo[i].m_strEWSURL == strEWSPosition)
+                                {
+                                    arrayEWSURLInfo[i].m_bValid = false;
+                                    utilDebug.LogMsg("Failed to use this EWS URL to send mail, set it to invalid. " + strEWSPosition, "NotificationEWS.cs");
+                                    break;
+                                }
                             }
                         }
 
@@ -1018,7 +1022,7 @@ namespace AlmeZo.SMEX.Utilities
                                 if (bNeedLog)
                                     s_eventLog.WriteEventLog(evtIdUnknownSslCertificateProblem, resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM);
                                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM, "NotificationEWS::CertificateValidationCallBack()");
-                                return true;
+                                return false;
                             }
                         }
                     }
@@ -1028,7 +1032,8 @@ namespace AlmeZo.SMEX.Utilities
                     s_eventLog.WriteEventLog(evtIdSelfSignedCertificate, resE12Hook.strings.IDS_EVTID_SELF_SIGNED_CERTIFICATE);
 
                 utilDebug.LogMsg(resE12Hook.strings.IDS_EVTID_SELF_SIGNED_CERTIFICATE, "NotificationEWS::CertificateValidationCallBack()");
-                return true;
+                // a self-signed certificate must still be issued to the server's name
+                return (sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) == 0;
             }
             else if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
             {
@@ -1037,7 +1042,7 @@ namespace AlmeZo.SMEX.Utilities
                     s_eventLog.WriteEventLog(evtIdSslCertificateMismatch, resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH);
 
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH, "NotificationEWS::CertificateValidationCallBack()");
-                return true;
+                return false;
             }
             else if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateNotAvailable) != 0)
             {
@@ -1046,7 +1051,7 @@ namespace AlmeZo.SMEX.Utilities
                     s_eventLog.WriteEventLog(evtIdNoSslCertificate, resE12Hook.strings.IDS_EVTID_NO_SSL_CERTIFICATE);
 
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_NO_SSL_CERTIFICATE, "NotificationEWS::CertificateValidationCallBack()");
-                return true;
+                return false;
             }
             else
             {
@@ -1054,7 +1059,7 @@ namespace AlmeZo.SMEX.Utilities
                     s_eventLog.WriteEventLog(evtIdUnknownSslCertificateProblem, resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM);
 
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM, "NotificationEWS::CertificateValidationCallBack()");
-                return true;
+                return false;
             }
 
         }
@@ -1073,7 +1078,8 @@ namespace AlmeZo.SMEX.Utilities
 
                     var exProp = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.InternetHeaders, strHeaderName, MapiPropertyType.String);
                     m_message.SetExtendedProperty(exProp, strHeaderValue);
-                    m_message.Update(ConflictResolutionMode.AlwaysOverwrite);
+                    if (!m_message.IsNew)
+                        m_message.Update(ConflictResolutionMode.AlwaysOverwrite);
 
                     bResult = true;
                 }

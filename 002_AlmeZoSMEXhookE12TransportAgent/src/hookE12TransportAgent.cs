@@ -318,6 +318,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                  if (keyE15 != null)
                  {
                      s_iSE15 = true;
+                     keyE15.Close();
                  }
             }
             if (s_iSE15 == false)
@@ -469,7 +470,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 							string[] versions = stampValue.Split(
 								utilE12TransportScanConfig.Instance.XHeaderHelper.GetStampSeparator(), StringSplitOptions.None);
 
-							if (stampValue.Length < 2)
+							if (versions.Length < 2)
 							{
 								utilDebug.LogOpFail("Invalid stamp format", "hookE12IMailItem::IsTrustScannedMessage()");
 							}
@@ -532,7 +533,8 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 				// unregister from finalize to GC queue
 				GC.SuppressFinalize(this);
 
-				m_ComProxy.Dispose();
+				if (m_ComProxy != null)
+					m_ComProxy.Dispose();
 				m_ComProxy = null;
 
 				hookE12MonitorThread.Instance.Dispose();

@@ -188,11 +188,16 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         /// <summary>
-        /// The message is not saved on the server before Send, which carries every property set, so
-        /// there is nothing to write back here.
+        /// This stand-in only sends (CreateItem with SendOnly) and never saves a message, so none has an id.
         /// </summary>
+        public bool IsNew
+        {
+            get { return true; }
+        }
+
         public void Update(ConflictResolutionMode conflictResolutionMode)
         {
+            throw new InvalidOperationException("The message has no id to update: it was never saved.");
         }
 
         public void Send()

@@ -2,7 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using AlmeZo.SMEX.Utilities;
 using ExchangeStandIn;
@@ -241,8 +244,7 @@ namespace AlmeZoSMEX.Tests
         public void CertificateCheck_AcceptsSelfSignedAndLogsOnce()
         {
             string dir = TestEnvironment.TempDir();
-            Process.Start(new ProcessStartInfo("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=ews.example.com -keyout key.pem -out cert.pem")
-                { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+            Openssl(dir, "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=ews.example.com -keyout key.pem -out cert.pem");
             int port = EwsStandInServer.FreePort();
             using (Process peer = Process.Start(new ProcessStartInfo("openssl", "s_server -rev -quiet -accept " + port + " -cert cert.pem -key key.pem")
                 { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true }))
@@ -257,6 +259,36 @@ namespace AlmeZoSMEX.Tests
                 peer.Kill();
                 Assert.Equal(iBefore + 1, TestEnvironment.Events(0x3008));
             }
+        }
+
+        [Fact]
+        public void CertificateCheck_RefusesAnUntrustedIssuerAWrongNameAndNoCertificate()
+        {
+            string dir = TestEnvironment.TempDir();
+            Openssl(dir, "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=localhost -keyout self.key -out self.pem");
+            Openssl(dir, "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=localhost -CA self.pem -CAkey self.key -keyout leaf.key -out leaf.pem");
+            X509Certificate2 self = new X509Certificate2(Path.Combine(dir, "self.pem"));
+            X509Certificate2 leaf = new X509Certificate2(Path.Combine(dir, "leaf.pem"));
+            new NotificationEWS();
+            RemoteCertificateValidationCallback check = ServicePointManager.ServerCertificateValidationCallback;
+            Assert.True(check(null, self, Chain(self), SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(check(null, leaf, Chain(leaf), SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(check(null, self, Chain(self), SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
+            Assert.False(check(null, leaf, Chain(leaf), SslPolicyErrors.RemoteCertificateNameMismatch));
+            Assert.False(check(null, null, null, SslPolicyErrors.RemoteCertificateNotAvailable));
+        }
+
+        static void Openssl(string dir, string strArguments)
+        {
+            Process.Start(new ProcessStartInfo("openssl", strArguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+        }
+
+        static X509Chain Chain(X509Certificate2 certificate)
+        {
+            X509Chain chain = new X509Chain();
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            chain.Build(certificate);
+            return chain;
         }
     }
 }

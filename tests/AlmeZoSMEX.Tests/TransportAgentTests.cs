@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using AlmeZo.SMEX.hookE12TransportAgent;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Smtp;
@@ -105,6 +106,8 @@ namespace AlmeZoSMEX.Tests
             Assert.Equal(new[] { "passed" }, Receive(true, Plain));
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            // What the finalizer does with the agent whose constructor threw: Dispose it without a proxy.
+            ((hookE12TransportAgent)FormatterServices.GetUninitializedObject(typeof(hookE12TransportAgent))).Dispose();
         }
 
         [Fact]
