@@ -18,6 +18,11 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         {
             try
             {
+                // Mono has no COM off Windows, and creating a COM class there aborts the process.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    throw new PlatformNotSupportedException("COM is not available on this platform.");
+                }
                 m_Engine = (hookE12IScanEngine)Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, true));
             }
             catch (Exception e)
