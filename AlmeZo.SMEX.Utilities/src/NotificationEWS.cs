@@ -608,8 +608,7 @@ namespace AlmeZo.SMEX.Utilities
 
                 if (m_message.From.Address == null || m_message.From.Address.Length == 0)
                 {
-                    Exception e = new Exception("Invalid sender setting, abort NotificationEWS::Send()");
-                    throw e;
+                    throw new Exception("Invalid sender setting, abort NotificationEWS::Send()");
                 }
                 if (-1 == m_message.From.Address.IndexOf('@'))
                 {
@@ -973,10 +972,10 @@ namespace AlmeZo.SMEX.Utilities
         private static string s_previousDate = "";
         private static utilEventLog s_eventLog = new utilEventLog(resE12Hook.strings.IDS_SMEX_EVENT_LOG_SOURCE);
 
-        private const uint evtIdSslCertificateMismatch = 3489607687u;
-        private const uint evtIdSelfSignedCertificate = 2415865864u;
-        private const uint evtIdNoSslCertificate = 3489607689u;
-        private const uint evtIdUnknownSslCertificateProblem = 3489607690u;
+        private const uint evtIdSslCertificateMismatch = 0xCFFF3007u;
+        private const uint evtIdSelfSignedCertificate = 0x8FFF3008u;
+        private const uint evtIdNoSslCertificate = 0xCFFF3009u;
+        private const uint evtIdUnknownSslCertificateProblem = 0xCFFF300Au;
 
         private static bool CertificateValidationCallBack(
             object sender,

@@ -48,9 +48,6 @@ namespace AlmeZo.SMEX.Utilities
     bool AddCc( string strCc ); /* Email Cc.  */
     bool AddBcc( string strBcc ); /* Email Bcc. */
     bool Send();  /* Send email out */
-    /// <summary>
-    /// Call only after PutTo, as its own comment requires.
-    /// </summary>
     bool SetMsgClass( string strClass ); /* this function should be called after PutTo */
     /* Init EWS Service with Exchnage Impersonation! */
     bool GetEWSPosition( bool bForceUsePowershell, ref bool bEWSHiddenKeySet, ref string strEWSPosition ); /* strEWSPositon: real/outlook/powershell */
