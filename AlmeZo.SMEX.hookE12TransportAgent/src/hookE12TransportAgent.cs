@@ -54,15 +54,15 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 	public class hookE12TransportAgent : hookIE12TransportAgent
 	{
 		// class data
-	   private const string g_sJournaXHeader = "X-MS-Exchange-Organization-Journal-Report";
+	   private const string g_sJournalXHeader = "X-MS-Exchange-Organization-Journal-Report";
 		
 		// instance data
 		static Guid hookE12TransportHookCOMClsid = new Guid("35C3568D-ED30-4BFD-B890-6698BE317E3C");
 		hookE12ComProxy m_ComProxy = null;
 		bool m_bIsDisposed = false;
 		hookEventLogWriteScheduler m_LogScheduler = null;
-        static bool b_initCheckE15 = false;
-        static bool s_iSE15 = false;
+        static bool s_bE15Checked = false;
+        static bool s_bIsE15 = false;
 
 		/// <summary>
 		/// constructor
@@ -193,7 +193,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 			return bFilter;
 		}
 
-		#region IE12MsgTransportHook Members
+		#region hookIE12TransportAgent Members
 		/// <summary>
 		/// This function is an interface provide to host to handle mail single mail,
 		/// after job is done, hook should call callback->Complete() to let transport
@@ -310,18 +310,18 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             }
 
             // check if e15 server
-            if(!b_initCheckE15)
+            if(!s_bE15Checked)
             {
-                b_initCheckE15 = true;
+                s_bE15Checked = true;
 
                  Microsoft.Win32.RegistryKey keyE15 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\ExchangeServer\\v15\\Setup");
                  if (keyE15 != null)
                  {
-                     s_iSE15 = true;
+                     s_bIsE15 = true;
                      keyE15.Close();
                  }
             }
-            if (s_iSE15 == false)
+            if (s_bIsE15 == false)
             {
                 return false;
             }
@@ -383,7 +383,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 				if (mailItem.GetMessageHeaderList(ref headerList))
 				{
 					// check journal header
-					if (headerList.FindAll(hookE12TransportAgent.g_sJournaXHeader).Length > 0)
+					if (headerList.FindAll(hookE12TransportAgent.g_sJournalXHeader).Length > 0)
 					{
 						bRetVal = true;
 					}
