@@ -6,7 +6,7 @@
 using System;
 using System.IO;
 using AlmeZo.SMEX.Utilities;
-using ExchangeStandIn;
+using EwsStandIn;
 using Microsoft.Win32;
 
 static class Program

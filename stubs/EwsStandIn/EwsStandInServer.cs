@@ -9,7 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 
-namespace ExchangeStandIn
+namespace EwsStandIn
 {
     public class EwsStandInServer : IDisposable
     {

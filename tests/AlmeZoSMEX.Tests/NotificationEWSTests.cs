@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using AlmeZo.SMEX.Utilities;
-using ExchangeStandIn;
+using EwsStandIn;
 using Xunit;
 
 namespace AlmeZoSMEX.Tests
